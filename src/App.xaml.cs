@@ -185,7 +185,7 @@ public partial class App : Application
             {
                 try
                 {
-                    session = await client.Request(JsonSerializer.SerializeToElement(new { type = "me" }));
+                    session = await client.Request(JsonSerializer.SerializeToElement(new { flow = "me" }));
                     restored = true;
                 }
                 catch (ShellException ex) { failure = ex.Message; }

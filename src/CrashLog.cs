@@ -3,7 +3,7 @@ namespace ObtaRix.Desktop;
 internal static class CrashLog {
     private static readonly object Gate = new();
 
-    internal static void Write(string source, Exception error) {
+    internal static void Write(string source, Exception? error = null) {
         SessionLog.Write("Exception " + source + " " + error?.GetType().Name);
         try {
             var directory = SessionLog.LogDirectory;

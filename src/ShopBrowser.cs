@@ -7,10 +7,29 @@ using System.Text.RegularExpressions;
 
 namespace ObtaRix.Desktop;
 
-sealed class ShellException(string code, string message) : Exception(message)
+sealed class ShellException : Exception
 {
-    public string Code { get; } = code;
+    public ShellException(string code, string message) : base(message) => Code = code;
+
+    /// <summary>
+    /// The team client's form: the code is derived from the category, and a bare message is a
+    /// service that could not be reached.
+    /// </summary>
+    public ShellException(string message, ErrorCode error = ErrorCode.Unavailable, Exception? inner = null)
+        : base(message, inner) => Code = error switch
+        {
+            ErrorCode.InvalidPayload => "invalid_payload",
+            ErrorCode.Authentication => "unauthenticated",
+            ErrorCode.Conflict => "conflict",
+            ErrorCode.QuotaExceeded => "quota_exceeded",
+            ErrorCode.Unavailable => "team_unavailable",
+            _ => "internal_error"
+        };
+
+    public string Code { get; }
 }
+
+enum ErrorCode { Unavailable, InvalidPayload, Internal, Authentication, Conflict, QuotaExceeded }
 
 static partial class ShopBrowser
 {
@@ -77,10 +96,7 @@ static partial class ShopBrowser
             start.ArgumentList.Add("--no-proxy-server");
         else
         {
-            if (!Uri.TryCreate(proxy, UriKind.Absolute, out var proxyUri)
-                || proxyUri.Scheme is not ("http" or "https" or "socks5")
-                || proxyUri.UserInfo.Length > 0 || proxyUri.Query.Length > 0 || proxyUri.Fragment.Length > 0
-                || proxyUri.AbsolutePath is not ("" or "/"))
+            if (!IsProxyUri(proxy, out var proxyUri))
                 throw new ShellException("invalid_proxy", "请重新配置该店铺的代理。");
             if (proxyUri.Scheme == "socks5" && !string.IsNullOrEmpty(details["proxyUser"]?.GetValue<string>()))
                 throw new ShellException("proxy_auth", "此浏览器不支持 SOCKS5 密码认证，请使用 HTTP 认证代理。");

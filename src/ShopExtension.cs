@@ -316,6 +316,55 @@ internal static class ShopExtension
         return reply;
     }
 
+    /// <summary>
+    /// The native-messaging host. The browser starts the program with the helper's origin, and the
+    /// helper's first message, a JSON string, names the desktop pipe to link: a presence handshake
+    /// ("binding|..."), "draft."/"material." + name, "template." + spu + "." + name, or
+    /// "phone."/"email." + name. From then on stdin frames go to the pipe and the pipe's frames go
+    /// to stdout, until either side closes.
+    /// </summary>
+    internal static async Task Relay(Stream? input = null, Stream? output = null)
+    {
+        input ??= Console.OpenStandardInput();
+        output ??= Console.OpenStandardOutput();
+        string text = Encoding.UTF8.GetString(Unwrap(await ReadFrame(input, CancellationToken.None)));
+        string[] target = text.Split('|')[0].Split('.');
+        static bool Name(string value, int length) => value.Length == length && value.All(char.IsAsciiHexDigitLower);
+        (string pipeName, PipeDirection direction) = target switch
+        {
+            ["draft" or "material", var name] when Name(name, 64) => ("YC.Draft." + name, PipeDirection.InOut),
+            ["template", _, var name] when Name(name, 64) => ("YC.Template." + name, PipeDirection.InOut),
+            // The credential pipe is written by the desktop only.
+            ["phone" or "email", var name] when Name(name, 64) => ("YC.Shop." + name, PipeDirection.In),
+            [var endpoint, _, _] when Name(endpoint, 32) => ("YC.Presence." + endpoint, PipeDirection.InOut),
+            _ => throw new InvalidDataException()
+        };
+        using var pipe = new NamedPipeClientStream(".", pipeName, direction, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(5000);
+        // The presence listener reads the handshake text itself as its first frame.
+        if (pipeName.StartsWith("YC.Presence.", StringComparison.Ordinal))
+            await WriteFrame(pipe, Encoding.UTF8.GetBytes(text), CancellationToken.None);
+        async Task Forward()
+        {
+            for (bool first = pipeName.StartsWith("YC.Draft.", StringComparison.Ordinal); ; first = false)
+            {
+                byte[] frame = Unwrap(await ReadFrame(input, CancellationToken.None, null));
+                if (!pipe.CanWrite) continue;
+                // A helper whose ready frame reports a version older than the bundled package is
+                // passed on as not ready, so the desktop sends it no task.
+                if (first && JsonNode.Parse(frame) is JsonObject ready && ready["ready"]?.GetValueKind() == JsonValueKind.True &&
+                    !ShopExtensionPackage.AcceptsVersion(ready["version"]?.ToString() ?? ""))
+                    frame = "{\"ready\":false}"u8.ToArray();
+                await WriteFrame(pipe, frame, CancellationToken.None);
+            }
+        }
+        await Task.WhenAny(new Channel { channel = pipe, output = output }.Link(), Forward());
+    }
+
+    /// <summary>Text frames arrive from the browser as JSON strings; the pipes take their raw text.</summary>
+    private static byte[] Unwrap(byte[] frame) =>
+        frame[0] == (byte)'"' ? Encoding.UTF8.GetBytes(JsonSerializer.Deserialize<string>(frame)!) : frame;
+
     private sealed class Channel
     {
         public NamedPipeClientStream? channel;

@@ -111,9 +111,9 @@ internal sealed class TeamClient : IDisposable
             if (!Fields.TryGetValue(flow, out string[]? names) || fields.EnumerateObject().Any(p => p.Name != "flow" && !names.Contains(p.Name)))
                 throw new ShellException("请求内容无效。", ErrorCode.InvalidPayload);
             using HttpRequestMessage request = new(HttpMethod.Post, flow is "me" ? "user/me" : "user/" + flow);
-            // These flows are sent without a bearer header. Every other flow gets one, with an
-            // empty value when no token is held.
-            if (flow is not "registration-challenge" and not "register" and not "login" and not "send-code" and not "me") request.Headers.Authorization = new("Bearer", token ?? "");
+            // These flows are sent without a bearer header. Every other flow, "me" included so the
+            // service knows whose session is checked, gets one, with an empty value when no token is held.
+            if (flow is not "registration-challenge" and not "register" and not "login" and not "send-code") request.Headers.Authorization = new("Bearer", token ?? "");
             request.Content = new StringContent(fields.GetRawText(), Encoding.UTF8, "application/json");
             using HttpResponseMessage response = await http.SendAsync(request, cancellation);
             byte[] data = response.Content.Headers.ContentLength is > 512 * 1024
