@@ -139,7 +139,12 @@ function renderShops() {
         btn('店铺首页', () => call('shop.openBackend', { id, target: 'storefront' })),
         btn('同步账号店铺', () => call('shop.accountSync', { id }).then(setState)),
         btn('删除', () => confirm(`删除店铺“${s.name}”？`) && saveShops(state.shops.items.filter(x => x.id !== id))),
-        picker, btn('打开工具', () => openTool(picker.value, id))));
+        picker, btn('打开工具', () => {
+          openTool(picker.value, id);
+          // Recently used tools, newest first; usage names only the tools a favourite can name.
+          if (FAVORITE_TOOLS.includes(picker.value))
+            return save('usage', [picker.value, ...(state.usage || []).filter(t => t !== picker.value)]);
+        })));
   })));
 }
 
