@@ -125,7 +125,9 @@ function renderShops() {
       onchange: e => run(() => saveShops(patched(id, { [key]: e.target.checked }))) });
     return h('tr', { className: state.shops.selectedId === id ? 'selected' : '' },
       h('td', { textContent: s.name + (state.shops.selectedId === id ? '（当前）' : '') }),
-      h('td', { textContent: String(s.shopId) }),
+      // The platform shop ID (mall id) is filled in here; "未获取" until known.
+      h('td', {}, text({ value: s.shopId, size: 20,
+        onchange: e => run(() => saveShops(patched(id, { shopId: e.target.value.trim() || '未获取' }))) })),
       h('td', {}, check('hidden')), h('td', {}, check('auto')),
       h('td', { className: online.has(id) ? 'on' : '', textContent: online.has(id) ? '在线' : '离线' }),
       h('td', {},
