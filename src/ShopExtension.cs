@@ -371,7 +371,9 @@ internal static class ShopExtension
         public Stream? output;
         public async Task Link()
         {
-            while (true) await ShopExtension.WriteFrame(output!, await ShopExtension.ReadFrame(channel!, CancellationToken.None), CancellationToken.None);
+            // Grants carry a whole task body, so the cap is the browser's 1 MiB limit on one
+            // message from a native host, not the 8 KiB handshake default.
+            while (true) await ShopExtension.WriteFrame(output!, await ShopExtension.ReadFrame(channel!, CancellationToken.None, 1024 * 1024), CancellationToken.None);
         }
     }
 }
