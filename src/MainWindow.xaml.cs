@@ -137,12 +137,13 @@ public partial class MainWindow : Window
         }
         else
         {
+            // The route is read now: OnLoaded clears _popup once the page is handed over.
+            var pricingTemplates = popup?.Uri is { } uri && new Uri(uri).Query.StartsWith("?tool=pricing-templates&", StringComparison.Ordinal);
             Closing += (_, e) =>
             {
                 // Tool windows normally hide instead of closing, so they keep their state.
                 // Pricing-template popups and windows closing with the workbench really close.
-                if (_exitRequested || SessionEnding || workbench._closing ||
-                    _popup?.Uri is { } uri && new Uri(uri).Query.StartsWith("?tool=pricing-templates&", StringComparison.Ordinal))
+                if (_exitRequested || SessionEnding || workbench._closing || pricingTemplates)
                     return;
                 e.Cancel = true;
                 Hide();
