@@ -61,8 +61,29 @@ const TOOLS = {
 const SHOP_TOOLS = Object.keys(TOOLS).filter(t => t !== 'templates' && t !== 'browser');
 const FAVORITE_TOOLS = ['listing', 'compliance', 'pricing', 'confirm', 'activity', 'promotion', 'jit', 'regions', 'customs'];
 const TEMPLATE_TOOLS = ['templates', 'pricing-templates', 'compliance-templates', 'customs-templates'];
-const TASK_TOOLS = ['listing', 'confirm', 'activity', 'promotion', 'jit', 'regions'];
-const openTool = (name, id) => window.open(`/index.html?tool=${name}&shop=${id}`);
+const TASK_TOOLS = ['listing', 'confirm', 'activity', 'promotion', 'jit', 'regions', 'upload'];
+
+// Tool windows only hide when closed, so each route keeps one window: opening it again brings that
+// window forward. Messages wait until the window's page reports tool.ready.
+const toolWindows = {};
+function openTool(name, id, message) {
+  const route = `/index.html?tool=${name}&shop=${id}`;
+  let t = toolWindows[route];
+  if (t && !t.win.closed) t.queue.push({ type: 'window.activate' });
+  else {
+    const win = window.open(route);
+    if (!win) return;
+    t = toolWindows[route] = { win, queue: [], ready: false };
+  }
+  if (message) t.queue.push(message);
+  if (t.ready) for (const m of t.queue.splice(0)) t.win.postMessage(m, location.origin);
+}
+window.addEventListener('message', e => {
+  const t = Object.values(toolWindows).find(t => t.win === e.source);
+  if (e.origin !== location.origin || !t || !e.data || e.data.type !== 'tool.ready') return;
+  t.ready = true;
+  for (const m of t.queue.splice(0)) t.win.postMessage(m, location.origin);
+});
 
 const query = new URLSearchParams(location.search);
 const tool = query.get('tool');
@@ -91,11 +112,13 @@ function setState(s) {
   wb.timeout.value = s.connection ? s.connection.timeoutSeconds : 30;
   for (const box of wb.favorites) box.checked = (s.favorites || []).includes(box.value);
   wb.notes.replaceChildren(...(s.notifications || []).map(n =>
-    h('li', {}, `${n.read ? '' : '【未读】'}${n.title} — ${n.detail || ''} (${n.createdAt})`)));
+    h('li', {}, `${n.read ? '' : '【未读】'}${n.title} — ${n.detail || ''} (${new Date(n.createdAt).toLocaleString()})`)));
   return s;
 }
 
-const save = (section, data) => call('shell.save', { revision: state.revision, section, data }).then(setState);
+// A refused save (another window moved the revision on) reloads what is stored.
+const save = (section, data) => call('shell.save', { revision: state.revision, section, data })
+  .then(setState, error => { run(load); throw error; });
 
 // Saves the shop list with only the stored item fields.
 function saveShops(items) {
@@ -133,7 +156,8 @@ function renderShops() {
       h('td', {},
         btn('选择', () => call('shop.select', { id }).then(setState)),
         btn('编辑店铺', () => editShop(id, false)),
-        btn('编辑主体', () => editShop(id, true)),
+        // Launches and auto-login use the login of the shop's session owner.
+        btn('编辑主体', () => editShop(s.sessionShopId, true)),
         btn('打开后台', () => call('shop.openBackend', { id })),
         btn('安装助手', () => call('shop.openBackend', { id, setup: true })),
         btn('清关', () => call('shop.openBackend', { id, target: 'customs' })),
@@ -141,12 +165,13 @@ function renderShops() {
         btn('店铺首页', () => call('shop.openBackend', { id, target: 'storefront' })),
         btn('同步账号店铺', () => call('shop.accountSync', { id }).then(setState)),
         btn('删除', () => confirm(`删除店铺“${s.name}”？`) && saveShops(state.shops.items.filter(x => x.id !== id))),
-        picker, btn('打开工具', () => {
+        // Platform actions refuse any shop but the selected one.
+        state.shops.selectedId === id && [picker, btn('打开工具', () => {
           openTool(picker.value, id);
           // Recently used tools, newest first; usage names only the tools a favourite can name.
           if (FAVORITE_TOOLS.includes(picker.value))
             return save('usage', [picker.value, ...(state.usage || []).filter(t => t !== picker.value)]);
-        })));
+        })]));
   })));
 }
 
@@ -186,8 +211,8 @@ function onPush(m) {
     online = new Set(m.shopIds || []);
     if (state) renderShops();
   } else if (m.type === 'template.open') {
-    openTool('templates', 0);
     show('模板识别请求', `店铺 ${m.storeId}，SPU ${m.spu}`);
+    openTool('templates', 0, { type: 'template.open', storeId: m.storeId, spu: m.spu });
   } else if (m.type === 'settings.open') {
     document.getElementById('settings').scrollIntoView();
   }
@@ -198,6 +223,10 @@ function toolWindow() {
   const name = TOOLS[tool] || tool;
   document.title = `${name} · 源创POD`;
   const parts = [h('h1', { textContent: shop ? `${name} · 店铺 ${shop}` : name }), windowBar()];
+  const fromOpener = (type, fn) => window.addEventListener('message', e => {
+    if (e.origin === location.origin && e.source === window.opener && e.data && e.data.type === type) fn(e.data);
+  });
+  fromOpener('window.activate', () => run(() => call('window.activate')));
 
   const message = text({ size: 40 });
   const detail = text({ type: 'checkbox' });
@@ -243,9 +272,11 @@ function toolWindow() {
   if (json) {
     const store = text({ type: 'number', min: 1, value: shop || '', disabled: shop > 0 });
     const spu = text({ placeholder: 'SPU' });
-    parts.push(section('模板识别', row(field('店铺', store), field('SPU', spu),
-      btn('识别', () => call('template.recognize', { shop: Number(store.value), spu: spu.value.trim() })
-        .then(r => { content.value = JSON.stringify(r, null, 2); })))));
+    const recognize = () => call('template.recognize', { shop: Number(store.value), spu: spu.value.trim() })
+      .then(r => { content.value = JSON.stringify(r, null, 2); });
+    // A shop's browser asks for a template through the workbench.
+    fromOpener('template.open', m => { store.value = m.storeId; spu.value = m.spu; run(recognize); });
+    parts.push(section('模板识别', row(field('店铺', store), field('SPU', spu), btn('识别', recognize))));
   }
   if (tool === 'browser') {
     parts.push(section('店铺浏览器', btn('选择浏览器', async () => {
@@ -262,6 +293,7 @@ function toolWindow() {
     return call('file.saveText', payload);
   }))));
   app.append(...parts);
+  if (window.opener) window.opener.postMessage({ type: 'tool.ready' }, location.origin);
 }
 
 // ---- Account windows ----
