@@ -503,7 +503,11 @@ internal sealed partial class ShellStore(string filePath)
         });
         try
         {
-            var sameLogin = ShopDetails(logins[id!.ToString()!]);
+            // A login that cannot be decrypted for this user counts as no login, so new details
+            // can replace it.
+            JsonObject sameLogin;
+            try { sameLogin = ShopDetails(logins[id!.ToString()!]); }
+            catch (CryptographicException) { sameLogin = []; }
             // When the login changes (trimmed, case-insensitive), catalog entries for shops under
             // this session root are dropped because they described the old account.
             if (!string.Equals(sameLogin["login"]?.GetValue<string>()?.Trim(),

@@ -113,47 +113,55 @@ static partial class ShopBrowser
         return Task.Run(() =>
         {
             var start = config.Start;
-            // Prepare always adds the URL last, so this slot is overwritten on every launch; a
-            // null destination starts the browser with no window.
-            start.ArgumentList[^1] = destination ?? "--no-startup-window";
-            // This relies on Prepare's order: index 0 is the profile switch and index 1 is the
-            // proxy switch, either "--no-proxy-server" or "--proxy-server=...".
-            var profile = start.ArgumentList[0].Substring("--user-data-dir=".Length);
-            var network = start.ArgumentList[1];
-            // The path is upper-cased before hashing so that case variants of one profile share a
-            // mutex, and the hex hash keeps backslashes out of the mutex name.
-            var gateName = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(profile.ToUpperInvariant())));
-            using var gate = new Mutex(false, @"Local\ObtaRix.ShopBrowser." + gateName);
-            try
+            // Each launch rewrites the arguments of the config, so a reused config is launched by
+            // one call at a time.
+            lock (start)
             {
-                // An AbandonedMutexException still hands ownership to this thread, so the release
-                // in finally stays balanced.
-                if (!gate.WaitOne(TimeSpan.FromSeconds(3)))
-                    throw new ShellException("profile_busy", "店铺浏览器正在启动，请稍后重试。");
-            }
-            catch (AbandonedMutexException) { /* Previous process ended; its OS handles were closed. */ }
-            try
-            {
-                stop.ThrowIfCancellationRequested();
-                var launchProfile = TaskbarProfileDirectory(profile, true);
-                start.ArgumentList[0] = "--user-data-dir=" + launchProfile;
-                Launch(start, launchProfile, network, config.AvatarIndex, destination is null);
-            }
-            finally
-            {
-                // This restores the base profile path so that a reused config and MatchesNetwork
-                // keep deriving the taskbar directory from it.
-                start.ArgumentList[0] = "--user-data-dir=" + profile;
-                gate.ReleaseMutex();
+                // Prepare always adds the URL last, so this slot is overwritten on every launch; a
+                // null destination starts the browser with no window.
+                start.ArgumentList[^1] = destination ?? "--no-startup-window";
+                // This relies on Prepare's order: index 0 is the profile switch and index 1 is the
+                // proxy switch, either "--no-proxy-server" or "--proxy-server=...".
+                var profile = start.ArgumentList[0].Substring("--user-data-dir=".Length);
+                var network = start.ArgumentList[1];
+                // The path is upper-cased before hashing so that case variants of one profile share a
+                // mutex, and the hex hash keeps backslashes out of the mutex name.
+                var gateName = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(profile.ToUpperInvariant())));
+                using var gate = new Mutex(false, @"Local\ObtaRix.ShopBrowser." + gateName);
+                try
+                {
+                    // An AbandonedMutexException still hands ownership to this thread, so the release
+                    // in finally stays balanced.
+                    if (!gate.WaitOne(TimeSpan.FromSeconds(3)))
+                        throw new ShellException("profile_busy", "店铺浏览器正在启动，请稍后重试。");
+                }
+                catch (AbandonedMutexException) { /* Previous process ended; its OS handles were closed. */ }
+                try
+                {
+                    stop.ThrowIfCancellationRequested();
+                    var launchProfile = TaskbarProfileDirectory(profile, true);
+                    start.ArgumentList[0] = "--user-data-dir=" + launchProfile;
+                    Launch(start, launchProfile, network, config.AvatarIndex, destination is null);
+                }
+                finally
+                {
+                    // This restores the base profile path so that a reused config and MatchesNetwork
+                    // keep deriving the taskbar directory from it.
+                    start.ArgumentList[0] = "--user-data-dir=" + profile;
+                    gate.ReleaseMutex();
+                }
             }
         }, stop);
     }
 
     internal static bool MatchesNetwork(ProcessStartInfo start)
     {
-        var profile = start.ArgumentList[0].Substring("--user-data-dir=".Length);
-        var networkPath = Path.Combine(TaskbarProfileDirectory(profile, false), "pod-network.txt");
-        return File.Exists(networkPath) && File.ReadAllText(networkPath) == start.ArgumentList[1];
+        lock (start)
+        {
+            var profile = start.ArgumentList[0].Substring("--user-data-dir=".Length);
+            var networkPath = Path.Combine(TaskbarProfileDirectory(profile, false), "pod-network.txt");
+            return File.Exists(networkPath) && File.ReadAllText(networkPath) == start.ArgumentList[1];
+        }
     }
 
     internal static async Task RefreshAvatarAsync(JsonObject state, string directory, int id)

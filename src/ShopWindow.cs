@@ -1,4 +1,5 @@
 using System.IO;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
@@ -43,7 +44,11 @@ public partial class ShopWindow : Window {
             Title = shopOnly ? "编辑店铺" : "编辑主体";
             initial["note"] = original["name"]!.GetValue<string>();
             initial["hiddenShop"] = original["hidden"]?.GetValue<bool>() ?? false;
-            var details = ShellStore.ShopDetails(originalLogin);
+            // A login that cannot be decrypted for this user opens as empty details, so the
+            // editor can replace it.
+            JsonObject details;
+            try { details = ShellStore.ShopDetails(originalLogin); }
+            catch (CryptographicException) { details = []; }
             originalAvatar = ShellStore.SavedAvatar(state, id.Value, details);
             initial["avatarIndex"] = originalAvatar?.ToString() ?? "";
             if (shopOnly) initial["managementMode"] = state["shopManagementModes"]?[id.Value.ToString()]?.DeepClone();
@@ -129,7 +134,10 @@ public partial class ShopWindow : Window {
             if (id is not null) {
                 var current = state["shops"]!["items"]!.AsArray().FirstOrDefault(s => s!["id"]!.GetValue<int>() == id);
                 var currentLogin = state["shopLogins"]?[id.Value.ToString()];
-                var currentAvatar = ShellStore.SavedAvatar(state, id.Value, ShellStore.ShopDetails(originalLogin));
+                JsonObject originalDetails;
+                try { originalDetails = ShellStore.ShopDetails(originalLogin); }
+                catch (CryptographicException) { originalDetails = []; }
+                var currentAvatar = ShellStore.SavedAvatar(state, id.Value, originalDetails);
                 // The save is refused if the shop, its login or its avatar changed since this
                 // window opened.
                 if (!JsonNode.DeepEquals(originalShop, current) || !JsonNode.DeepEquals(originalLogin, currentLogin) || originalAvatar != currentAvatar) throw new FormatException("该店铺已更新，请重新打开。");

@@ -121,9 +121,9 @@ internal sealed class TeamClient : IDisposable
                 : await response.Content.ReadAsByteArrayAsync(cancellation);
             if (data.Length > 512 * 1024) throw new ShellException("服务响应过大。", ErrorCode.Internal);
             JsonNode parsed = JsonNode.Parse(data)!;
-            // A top-level array is wrapped as one page. For example, 3 items give snapshots of 3,
-            // page 1, pages 1, total 3.
-            JsonObject body = parsed.GetValueKind() == JsonValueKind.Array ? new JsonObject { ["snapshots"] = parsed.DeepClone(), ["page"] = 1, ["pages"] = 1, ["total"] = parsed.AsArray().Count } : (JsonObject)parsed;
+            // A top-level array is wrapped as one successful page. For example, 3 items give
+            // success true, snapshots of 3, page 1, pages 1, total 3.
+            JsonObject body = parsed.GetValueKind() == JsonValueKind.Array ? new JsonObject { ["success"] = true, ["snapshots"] = parsed.DeepClone(), ["page"] = 1, ["pages"] = 1, ["total"] = parsed.AsArray().Count } : (JsonObject)parsed;
             // "success" must be a JSON boolean. A missing value, a string or a number counts as a
             // malformed response.
             string success = body["success"]?.GetValueKind() == JsonValueKind.True ? "true" : body["success"]?.GetValueKind() == JsonValueKind.False ? "false" : throw new ShellException("团队服务响应无效。", ErrorCode.Internal);
